@@ -35,7 +35,7 @@ Was koennte ausserdem geloescht werden? Nenne es in MaybeProposal, ungeklaerte G
             var f = JsonSerializer.Deserialize<Finding>(t, FilesStore.Json)!;
             // Null is allowed and means unknown. Negative or non-finite sizes reject the whole
             // answer.
-            bool bad(double? x) => x is double d && (!double.IsFinite(d) || d < 0);
+            bool bad(double? x) => x is double d && (double.IsNaN(d) || double.IsInfinity(d) || d < 0);
             return new[] { f.TotalGb, f.SafeGb, f.MaybeGb, f.KeepGb }.Any(bad) ? null : f;
         } catch { return null; }
     }

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 namespace Platzpruefer;
 public sealed class MainForm : Form
 {
-    readonly DataGridView grid = new() { Dock = DockStyle.Fill, AutoGenerateColumns = true, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells };
+    readonly DataGridView grid = new() { Dock = DockStyle.Fill, AutoGenerateColumns = true };
     readonly TextBox log = new() { Dock = DockStyle.Bottom, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 140 };
     readonly FlowLayoutPanel bar = new() { Dock = DockStyle.Top, Height = 82, AutoSize = false };
     /// <summary>
@@ -25,6 +25,8 @@ public sealed class MainForm : Form
         jobs = new BindingList<ChatJob>(FilesStore.LoadJobs());
         grid.DataSource = jobs; Controls.Add(grid); Controls.Add(log); Controls.Add(bar);
         grid.AllowUserToOrderColumns = true;
+        // Set once the form has loaded: Mono's DataGridView autosizes bound columns before their rows have cells.
+        Load += (_, _) => grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
         grid.DataBindingComplete += (_, _) =>
         {

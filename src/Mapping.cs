@@ -114,7 +114,7 @@ public sealed class MappingForm:Form
  /// </summary>
  ChatJob? Current=>projects.CurrentRow?.DataBoundItem as ChatJob;
  readonly DataGridView projects=new(){Dock=DockStyle.Fill,ReadOnly=true,AutoGenerateColumns=false,AllowUserToAddRows=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false};
- readonly ListBox tasks=new(){Dock=DockStyle.Fill,HorizontalScrollbar=true};readonly TextBox search=new(){Dock=DockStyle.Top,PlaceholderText="Aufgabentitel, Ordner oder ID suchen"};
+ readonly ListBox tasks=new(){Dock=DockStyle.Fill,HorizontalScrollbar=true};readonly TextBox search=new(){Dock=DockStyle.Top};
  readonly Label explanation=new(){Dock=DockStyle.Top,Height=70,Padding=new(8)};readonly Label source=new(){Dock=DockStyle.Top,Height=65,Padding=new(8)};
  /// <summary>
  /// The grid binds to a copy; only "Speichern" writes, and "Abbrechen" discards the edits.
