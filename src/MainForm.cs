@@ -26,7 +26,7 @@ public sealed class MainForm : Form
         grid.DataSource = jobs; Controls.Add(grid); Controls.Add(log); Controls.Add(bar);
         grid.AllowUserToOrderColumns = true;
         // Set once the form has loaded: Mono's DataGridView autosizes bound columns before their rows have cells.
-        Load += (_, _) => grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
+        Shown += (_, _) => grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
         grid.DataBindingComplete += (_, _) =>
         {
@@ -133,8 +133,8 @@ public sealed class MainForm : Form
             if (form.ShowDialog(this) == DialogResult.OK)
             {
                 // The bound list is refilled in place, so the grid stays attached to the same jobs
-                // instance.
-                jobs.Clear(); foreach (ChatJob j in form.Jobs) jobs.Add(j);
+                // instance. Without the new row meanwhile: Mono's grid fails when an empty list gets its first item.
+                grid.AllowUserToAddRows = false; jobs.Clear(); foreach (ChatJob j in form.Jobs) jobs.Add(j); grid.AllowUserToAddRows = true;
                 Log("Zuordnungen gespeichert. Bereits gespeicherte Läufe behalten ihre ursprüngliche Auswahl; neue Zuordnung gilt für neue Läufe.");
             }
         }
