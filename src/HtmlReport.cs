@@ -14,7 +14,10 @@ public static class HtmlReport
     /// "12,5"; null is shown as "nicht angegeben".
     /// </summary>
     private static string N(double? n) => n?.ToString("0.###", System.Globalization.CultureInfo.GetCultureInfo("de-DE")) ?? "nicht angegeben";
-    public static void Open() => Process.Start(new ProcessStartInfo(ReportPath) { UseShellExecute = true });
+    /// <summary>
+    /// On Unix the report goes to xdg-open: Mono's shell execute of a document fails there.
+    /// </summary>
+    public static void Open() => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", $"\"{ReportPath}\"") { UseShellExecute = false } : new ProcessStartInfo(ReportPath) { UseShellExecute = true });
     public static void Write(ChatRun run)
     {
         var html = new StringBuilder("""
