@@ -6,6 +6,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 export PATH="$here:$PATH" MONO_IOMAP=all CODEX_HOME="${CODEX_HOME:-$HOME/.platzpruefer-codex}"
 mkdir -p "$CODEX_HOME"
 node "$here/model-server.js" & server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null' EXIT
+trap : INT # Ctrl+C is the program's: the service is stopped after it ends
 sleep 1
 "$@"
