@@ -46,8 +46,8 @@ public sealed class MainForm : Form
                 widths = grid.Columns.Cast<DataGridViewColumn>().Select(h => h.Width).ToArray();
                 grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
                 // Preferred widths are clamped to 80–320. A preferred 500 becomes 320 and a
-                // preferred 40 becomes 80.
-                foreach (DataGridViewColumn c in grid.Columns) c.Width = Math.Min(320, Math.Max(80, c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.AllCells, true)));
+                // preferred 40 becomes 80. AutoResizeColumn measures them: Mono's GetPreferredWidth is always 0.
+                foreach (DataGridViewColumn c in grid.Columns) { grid.AutoResizeColumn(c.Index, DataGridViewAutoSizeColumnMode.AllCells); c.Width = Math.Min(320, Math.Max(80, c.Width)); }
                 widthButton.Text = "Reset";
             }
             else { for (int i = 0; i < widths.Length; i++) grid.Columns[i].Width = widths[i]; widths = null; widthButton.Text = "Optimale Breite"; }
