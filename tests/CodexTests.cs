@@ -42,6 +42,19 @@ public class CodexTests
     }
 
     [Fact]
+    public async Task ChatsOnlyTakesThatTasksJobAndResumeContinuesTheSavedRun()
+    {
+        using var sandbox = new Sandbox(codex: true);
+        Mapping.Save([new ChatJob { Folder = "/a", ThreadId = "unbekannt-a" }, new ChatJob { Folder = "/b", ThreadId = "unbekannt-b" }]);
+        Assert.Equal(0, await ChatCommands.Run(["chats", "--only", "unbekannt-b"]));
+        var run = LoadOnlyRun();
+        Assert.Equal("/b", run.Results.Single().Job.Folder);
+        run.Results[0].Status = "Ausstehend"; FilesStore.WriteJson(FilesStore.RunFile(run), run);
+        Assert.Equal(0, await ChatCommands.Run(["chats", "--resume", FilesStore.RunFile(run)]));
+        Assert.Equal("Nicht erreichbar", LoadOnlyRun().Results.Single().Status);
+    }
+
+    [Fact]
     public async Task ReportReconcilesARunStoppedWhileWaiting()
     {
         using var sandbox = new Sandbox(codex: true, delaySeconds: 5);
