@@ -25,7 +25,7 @@ public sealed class MainForm : Form
         jobs = new BindingList<ChatJob>(FilesStore.LoadJobs());
         grid.DataSource = jobs; Controls.Add(grid); Controls.Add(log); Controls.Add(bar);
         grid.AllowUserToOrderColumns = true;
-        // Set once the form has loaded: Mono's DataGridView autosizes bound columns before their rows have cells.
+        // Set once the form is shown: Mono's DataGridView autosizes bound columns before their rows have cells.
         Shown += (_, _) => grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
         grid.DataBindingComplete += (_, _) =>
