@@ -11,7 +11,7 @@ public class CodexTests
     public async Task CatalogListsTheTasks()
     {
         using var sandbox = new Sandbox(codex: true);
-        var id = await sandbox.Task(sandbox.Folder("alpha", 10));
+        var id = await sandbox.CodexTask(sandbox.Folder("alpha", 10));
         Assert.Equal(0, await ChatCommands.Run(["catalog"]));
         Assert.Contains(id, File.ReadAllText(Path.Combine(FilesStore.Home, "reports", "aufgaben-katalog.json")));
     }
@@ -21,7 +21,7 @@ public class CodexTests
     {
         using var sandbox = new Sandbox(codex: true);
         var alpha = sandbox.Folder("alpha", 10);
-        var id = await sandbox.Task(alpha);
+        var id = await sandbox.CodexTask(alpha);
         Mapping.Save([new ChatJob { Folder = sandbox.Folder("beta", 10), ThreadId = "bestehend" }]);
         Assert.Equal(0, await ChatCommands.Run(["map", "--root", Path.GetDirectoryName(alpha)!, "--apply"]));
         Assert.Equal(["bestehend", id], FilesStore.LoadJobs().Select(j => j.ThreadId));
@@ -33,7 +33,7 @@ public class CodexTests
     {
         using var sandbox = new Sandbox(codex: true);
         var folder = sandbox.Folder("alpha", 2_500_000);
-        Mapping.Save([new ChatJob { Folder = folder, ThreadId = await sandbox.Task(folder) }]);
+        Mapping.Save([new ChatJob { Folder = folder, ThreadId = await sandbox.CodexTask(folder) }]);
         Assert.Equal(0, await ChatCommands.Run(["chats"]));
         var result = LoadOnlyRun().Results.Single();
         Assert.Equal("Beantwortet", result.Status);
@@ -59,7 +59,7 @@ public class CodexTests
     {
         using var sandbox = new Sandbox(codex: true, delaySeconds: 5);
         var folder = sandbox.Folder("alpha", 10);
-        var run = new ChatRun { Results = [new() { Job = new() { Folder = folder, ThreadId = await sandbox.Task(folder) } }] };
+        var run = new ChatRun { Results = [new() { Job = new() { Folder = folder, ThreadId = await sandbox.CodexTask(folder) } }] };
         using var cancel = new CancellationTokenSource();
         await ChatEngine.Execute(run, m => { if (m.StartsWith("Warte auf Antwort")) cancel.Cancel(); }, cancel.Token);
         Assert.Equal("Pausiert; laufenden Versand vor Fortsetzung nachlesen", run.State);
@@ -85,7 +85,7 @@ public class CodexTests
     {
         using var sandbox = new Sandbox(codex: true);
         var folder = sandbox.Folder("alpha", 10);
-        var id = await sandbox.Task(folder);
+        var id = await sandbox.CodexTask(folder);
         FilesStore.WriteJson(Path.Combine(FilesStore.Home, "data", "last-dispatch.json"), new ChatRun { LastDispatchUtc = DateTimeOffset.UtcNow - ChatEngine.Interval + TimeSpan.FromSeconds(5) });
         var run = new ChatRun { Results = [new() { Job = new() { Folder = folder + "-fehlt", ThreadId = id } }] };
         var log = new List<string>(); var watch = Stopwatch.StartNew();

@@ -40,7 +40,7 @@ sealed class Sandbox : IDisposable
     }
 
     /// <summary>Makes a Codex task in the folder as a user does, and returns its thread id.</summary>
-    public async Task<string> Task(string folder)
+    public async Task<string> CodexTask(string folder)
     {
         using (var exec = Process.Start(new ProcessStartInfo(CodexRpc.Executable, $"exec --skip-git-repo-check \"Aufgabe {Path.GetFileName(folder)}\"") { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true })!)
         { await exec.StandardOutput.ReadToEndAsync(); await exec.StandardError.ReadToEndAsync(); exec.WaitForExit(); }
