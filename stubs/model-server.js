@@ -51,11 +51,11 @@ http.createServer((req, res) => {
     const input = JSON.parse(body).input || [];
     const user = input.filter(i => i.role === 'user').pop();
     const reply = answer(user ? text(user.content) : '');
-    const id = `resp_${++count}`;
+    const n = ++count, id = `resp_${n}`;
     setTimeout(() => {
       res.writeHead(200, { 'Content-Type': 'text/event-stream', 'Cache-Control': 'no-cache' });
       send(res, 'response.created', { response: { id } });
-      send(res, 'response.output_item.done', { item: { type: 'message', role: 'assistant', id: `msg_${count}`, content: [{ type: 'output_text', text: reply }] } });
+      send(res, 'response.output_item.done', { item: { type: 'message', role: 'assistant', id: `msg_${n}`, content: [{ type: 'output_text', text: reply }] } });
       send(res, 'response.completed', { response: { id, usage: { input_tokens: body.length, output_tokens: reply.length, total_tokens: body.length + reply.length } } });
       res.end();
     }, delay * 1000);

@@ -43,7 +43,7 @@ sealed class Sandbox : IDisposable
     public async Task<string> CodexTask(string folder)
     {
         using (var exec = Process.Start(new ProcessStartInfo(CodexRpc.Executable, $"exec --skip-git-repo-check \"Aufgabe {Path.GetFileName(folder)}\"") { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true })!)
-        { await exec.StandardOutput.ReadToEndAsync(); await exec.StandardError.ReadToEndAsync(); exec.WaitForExit(); }
+        { await Task.WhenAll(exec.StandardOutput.ReadToEndAsync(), exec.StandardError.ReadToEndAsync()); exec.WaitForExit(); }
         await using var rpc = await CodexRpc.Connect(Path.Combine(Root, "log"), CancellationToken.None);
         return (await rpc.List(CancellationToken.None)).Single(c => c.Cwd == folder).Id;
     }
