@@ -144,11 +144,14 @@ Was koennte ausserdem geloescht werden? Nenne es in MaybeProposal, ungeklaerte G
     public static async Task Refresh(ChatRun run, CancellationToken ct) {
         using var gate = new FileStream(Path.Combine(FilesStore.Home, "data", "queue.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         await using var rpc = await CodexRpc.Connect(FilesStore.RunDir(run), ct);
-        // An empty TurnId means turn/start never returned for that result.
-        foreach (var r in run.Results.Where(r => r.TurnId != "")) {
+        // An empty TurnId means turn/start never returned for that result. The first turn that
+        // started in the thread since the dispatch is then its own; without one, nothing was sent
+        // and the result is pending again.
+        foreach (var r in run.Results.Where(r => r.TurnId != "" || r.Status == "Versand vorbereitet")) {
             var thread = (await rpc.Call("thread/read", new { threadId = r.Job.ThreadId, includeTurns = true }, ct)).GetProperty("thread");
-            var turn = thread.GetProperty("turns").EnumerateArray().FirstOrDefault(t => CodexRpc.Str(t, "id") == r.TurnId);
-            if (turn.ValueKind != JsonValueKind.Undefined) Apply(r, turn);
+            var turn = thread.GetProperty("turns").EnumerateArray().FirstOrDefault(t => r.TurnId == "" ? t.TryGetProperty("startedAt", out var s) && s.ValueKind == JsonValueKind.Number && s.GetInt64() >= r.StartedUtc?.ToUnixTimeSeconds() : CodexRpc.Str(t, "id") == r.TurnId);
+            if (turn.ValueKind != JsonValueKind.Undefined) { r.TurnId = CodexRpc.Str(turn, "id"); Apply(r, turn); }
+            else if (r.TurnId == "") r.Status = "Ausstehend";
         }
         Save(run);
         var lastFile = Path.Combine(FilesStore.Home, "data", "last-dispatch.json");

@@ -69,6 +69,20 @@ public class CodexTests
     }
 
     [Fact]
+    public async Task ReportReconcilesASendWhoseTurnIdNeverCame()
+    {
+        using var sandbox = new Sandbox(codex: true);
+        var folder = sandbox.Folder("alpha", 10);
+        var id = await sandbox.CodexTask(folder);
+        // The task's own turn started after the first dispatch, and no turn after the second.
+        var run = new ChatRun { Results = [new() { Job = new() { Folder = folder, ThreadId = id }, Status = "Versand vorbereitet", StartedUtc = DateTimeOffset.UtcNow.AddHours(-1) },
+            new() { Job = new() { Folder = folder, ThreadId = id }, Status = "Versand vorbereitet", StartedUtc = DateTimeOffset.UtcNow.AddSeconds(2) }] };
+        FilesStore.WriteJson(FilesStore.RunFile(run), run); FilesStore.WriteJson(Path.Combine(FilesStore.Home, "data", "last-dispatch.json"), run);
+        Assert.Equal(0, await ChatCommands.Run(["report", FilesStore.RunFile(run)]));
+        Assert.Equal(["Antwort ohne gültige Zahlenstruktur", "Ausstehend"], LoadOnlyRun().Results.Select(r => r.Status));
+    }
+
+    [Fact]
     public async Task JobsWithoutTaskOrDisabledOrUnknownGetNoQuestion()
     {
         using var sandbox = new Sandbox(codex: true);
