@@ -129,15 +129,15 @@ public sealed class CodexRpc : IAsyncDisposable
         var result = new List<ChatInfo>();
         // Both archive states are listed, first false then true; the flag is stored on each
         // ChatInfo.
-        foreach (var visible in new[] { false, true })
+        foreach (var archived in new[] { false, true })
         {
             string? cursor = null;
             do
             {
-                var list = await Call("thread/list", new { cursor, limit = 100, archived = visible, useStateDbOnly = true, sourceKinds = new[] { "cli", "vscode", "exec", "appServer", "unknown" } }, ct);
+                var list = await Call("thread/list", new { cursor, limit = 100, archived, useStateDbOnly = true, sourceKinds = new[] { "cli", "vscode", "exec", "appServer", "unknown" } }, ct);
                 foreach (var t in list.GetProperty("data").EnumerateArray())
                     result.Add(new ChatInfo(t.GetProperty("id").GetString()!, Str(t, "name", Str(t, "preview", "Ohne Titel")), Str(t, "cwd"),
-                        t.TryGetProperty("status", out var s) ? Str(s, "type", "unknown") : "unknown", visible));
+                        t.TryGetProperty("status", out var s) ? Str(s, "type", "unknown") : "unknown", archived));
                 // Paging stops when nextCursor is missing or null.
                 cursor = list.TryGetProperty("nextCursor", out var nc) ? nc.GetString() : null;
             } while (cursor != null);
