@@ -69,7 +69,7 @@ public static class Mapping
  {
   // The exclusive lock file keeps two savers from writing at the same time; it is released when
   // the method returns.
-  Directory.CreateDirectory(Path.Combine(FilesStore.Home,"data")); using var l=new FileStream(Path.Combine(FilesStore.Home,"data","queue.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+  Directory.CreateDirectory(Path.Combine(FilesStore.Home,"data")); using var gate=new FileStream(Path.Combine(FilesStore.Home,"data","queue.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
   // The previous file is copied to a UTC-timestamped backup before it is overwritten; the seven
   // fraction digits keep quick successive saves from producing the same name.
   if(File.Exists(FilesStore.JobsPath))File.Copy(FilesStore.JobsPath,FilesStore.JobsPath+".backup-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fffffff"));FilesStore.WriteJson(FilesStore.JobsPath,jobs);
