@@ -1,4 +1,3 @@
-using System.Text.Json;
 namespace Platzpruefer;
 public static class ChatCommands
 {
